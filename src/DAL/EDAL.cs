@@ -92,7 +92,7 @@ namespace SolraDex.AgyoLogSender.DAL
         /// Overload with no transaction; see the transaction overload for how nulls and type
         /// mismatches map to defaultValue.
         /// </summary>
-        public static T ExecuteScalar<T>(string sqlStatement, Object[] pars, T defaultValue, SqlConnection connection)
+        public static T ExecuteScalar<T>(string sqlStatement, Object[] pars = null, T defaultValue = default(T), SqlConnection connection = null)
         {
             return ExecuteScalar<T>(sqlStatement, pars, defaultValue, connection, null);
         }
@@ -193,7 +193,7 @@ namespace SolraDex.AgyoLogSender.DAL
         /// <summary>
         /// Overload with no transaction; the select list must contain every mapped column of TRow.
         /// </summary>
-        public static List<TRow> ReadEntityRows<TRow>(string select, object[] pars, SqlConnection connection) where TRow : IEntity, new()
+        public static List<TRow> ReadEntityRows<TRow>(string select, object[] pars = null, SqlConnection connection = null) where TRow : IEntity, new()
         {
             return ReadEntityRows<TRow>(select, pars, connection, null);
         }
