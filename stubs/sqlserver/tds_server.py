@@ -101,8 +101,8 @@ def error(message):
 
 
 class Reader:
-    def __init__(self, data, pos=0):
-        self.data, self.pos = data, pos
+    def __init__(self, data):
+        self.data, self.pos = data, 0
 
     def take(self, n):
         self.pos += n
