@@ -150,6 +150,7 @@ namespace SolraDex.AgyoLogSender.DAL
             }
             catch (Exception)
             {
+                throw;
             }
             finally
             {

@@ -42,9 +42,9 @@ namespace SolraDex.AgyoLogSender.DAL
             // name and trigger a duplicate-key exception.
             lock (sync)
             {
-                // The key is the short type name, so two entity types with the same name in
-                // different namespaces share one entry.
-                string typeName = dto.GetType().Name;
+                // The key is the full type name, so two entity types with the same name in
+                // different namespaces keep their own entries.
+                string typeName = dto.GetType().FullName;
 
                 if (IsCached(typeName))
                 {
@@ -60,8 +60,12 @@ namespace SolraDex.AgyoLogSender.DAL
 
         public static void Reset()
         {
-            // Sets the cache to null without taking the lock; the next lookup rebuilds it.
-            innerCache = null;
+            // Sets the cache to null under the lock, so no lookup sees it vanish midway; the next
+            // lookup rebuilds it.
+            lock (sync)
+            {
+                innerCache = null;
+            }
         }
 
         #region Private Fields

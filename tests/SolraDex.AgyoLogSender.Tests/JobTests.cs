@@ -2,6 +2,7 @@ namespace SolraDex.AgyoLogSender.Tests
 {
     using System;
     using System.Data;
+    using System.Data.SqlClient;
     using System.IO;
     using System.Linq;
     using System.Xml.Serialization;
@@ -126,6 +127,17 @@ namespace SolraDex.AgyoLogSender.Tests
 
             Assert.Equal(1, Read("SELECT * FROM STB_LOG").Rows.Count);
             Assert.Equal(0, Read("SELECT * FROM STB_LOG_SEM").Rows.Count);
+        }
+
+        [Fact]
+        public void FailedSemaphoreReadSendsNothing()
+        {
+            Insert(1, "Login", "in");
+            Execute(Seal);
+            var badParams = _params.Replace("|STB_LOG_SEM|", "|STB_LOG_SEMAPHORE|");
+
+            Assert.Throws<SqlException>(() => new LogSender(SenderParams.CreateParams(badParams)).Send());
+            Assert.Equal(1, Read("SELECT * FROM STB_LOG").Rows.Count);
         }
 
         [Fact]
