@@ -20,7 +20,7 @@ namespace SolraDex.AgyoLogSender
         private long _prevMaxLogId;
 
 
-        public string uuid { get; set; }
+        public string UUID { get; set; }
 
         public LogDataLayer(DbParams dbPars, Connections.ConnectionData connData)
         {
@@ -53,22 +53,22 @@ namespace SolraDex.AgyoLogSender
                 _currentMaxLogId = 0;
             }
 
-            var _summary = new LogSummary();
+            var summary = new LogSummary();
 
             //───────────────────────La sequenza dei rowid è divisa in:───────────────────────
 
             //─── Righe mancanti
-            _summary.MissingRows = GetMissingRows(_prevMaxLogId, _readLogRows.Select(x => x.RowId).ToList());
+            summary.MissingRows = GetMissingRows(_prevMaxLogId, _readLogRows.Select(x => x.RowId).ToList());
 
 
             //─── Righe manomesse
 
-            _summary.TamperedRows = _readLogRows.Where(x => x.IsTampered()).ToList();
+            summary.TamperedRows = _readLogRows.Where(x => x.IsTampered()).ToList();
 
             //─── Righe da mandare
-            _summary.ToSendRows = _readLogRows.Where(x => !_summary.TamperedRows.Contains(x)).ToList();
+            summary.ToSendRows = _readLogRows.Where(x => !summary.TamperedRows.Contains(x)).ToList();
 
-            return _summary;
+            return summary;
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace SolraDex.AgyoLogSender
                 {
                     try
                     {
-                        UpdateSem(cn, tr, this.uuid);
+                        UpdateSem(cn, tr, this.UUID);
 
                         DeleteManagedSentRows(cn, tr);
 
@@ -151,14 +151,14 @@ namespace SolraDex.AgyoLogSender
                 @"UPDATE {0} SET LastSentLogId =@P0, LastSuccesfullyExecution = @P1, LastUUID = @P2 ",
                 CheckTableName(_dbPars.SemaphoreTableName));
 
-            var effectRows = EDAL.ExecuteNonQuery(
+            var affectedRows = EDAL.ExecuteNonQuery(
                     queryToExecute,
                     new object[] { logIdToWrite, DateTime.Now, uuid },
                     connection,
                     transaction);
             // Zero affected rows means the semaphore table is empty. That throws, which rolls back
             // the deletes.
-            if (effectRows == 0)
+            if (affectedRows == 0)
             {
                 throw new Exception(@"Impossibile aggiornare il semaforo: " + _dbPars.SemaphoreTableName);
             }

@@ -57,10 +57,10 @@ namespace SolraDex.AgyoLogSender
                 // mando la prima parte di log
                 // leggo il risultato e lo salvo in locale
                 LogWriter.Instance.Write(DebugLogMode.Debug, "Sending Log To Agyo!");
-                var log = proxy.SendUserActivityLog(agyoLog);
+                var result = proxy.SendUserActivityLog(agyoLog);
                 // On a failed send it returns before finalizing, so no rows are deleted and the
                 // same rows are read again next run.
-                if (!log.IsOk())
+                if (!result.IsOk())
                 {
                     LogWriter.Instance.Write(DebugLogMode.ForceLog, "Sending failed!");
                     return;
@@ -68,7 +68,7 @@ namespace SolraDex.AgyoLogSender
 
                 // The UUID from the first send is stored in the semaphore at finalization and also
                 // links the alert to this log.
-                _logDataLayer.uuid = log.UUID;
+                _logDataLayer.UUID = result.UUID;
 
                 if (logSummary.HasTamperedRows() || logSummary.HasMissingRows())
                 {
@@ -79,7 +79,7 @@ namespace SolraDex.AgyoLogSender
                     LogWriter.Instance.Write(DebugLogMode.Debug, "Sending Log Alert To Agyo:" + alertMessage + "!");
                     // A failed alert also skips finalization, so the next run resends the rows
                     // already accepted.
-                    if (!proxy.SendUserActivityLog_Alert(agyoLog, log.UUID, alertMessage).IsOk())
+                    if (!proxy.SendUserActivityLog_Alert(agyoLog, result.UUID, alertMessage).IsOk())
                     {
                         LogWriter.Instance.Write(DebugLogMode.ForceLog, "Sending Alert failed!");
                         return;

@@ -29,10 +29,10 @@ namespace SolraDex.AgyoLogSender.DAL
             Name = entity.GetType().Name;
 
             // Without a TableAttr the table name falls back to the class name.
-            var tablesToFind = (TableAttr[])entity.GetType().GetCustomAttributes(typeof(TableAttr), true);
-            if (tablesToFind != null && tablesToFind.Length > 0)
+            var tableAttrs = (TableAttr[])entity.GetType().GetCustomAttributes(typeof(TableAttr), true);
+            if (tableAttrs != null && tableAttrs.Length > 0)
             {
-                TableName = tablesToFind[0].Table;
+                TableName = tableAttrs[0].Table;
             }
             else
             {
@@ -48,11 +48,11 @@ namespace SolraDex.AgyoLogSender.DAL
                 }
 
                 // Single throws if a property carries Field more than once.
-                var entityMetaData = item.GetCustomAttributes(typeof(Field), false).Cast<Field>().Single();
+                var field = item.GetCustomAttributes(typeof(Field), false).Cast<Field>().Single();
                 // A blank DbFieldName means the column has the same name as the property.
-                var dbFieldName = string.IsNullOrWhiteSpace(entityMetaData.DbFieldName)
+                var dbFieldName = string.IsNullOrWhiteSpace(field.DbFieldName)
                                       ? item.Name
-                                      : entityMetaData.DbFieldName;
+                                      : field.DbFieldName;
 
                 var fMetaData = new FieldMetaData(item.Name, dbFieldName);
                 Fields.Add(fMetaData);
