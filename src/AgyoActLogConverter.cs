@@ -23,23 +23,21 @@ namespace SolraDex.AgyoLogSender
         {
             // installlazione 
             // VatCode + codice Fiscale + Licenza + Ambiente
-            var agyoLog = new UserActivityLog
-                              {
-                                  Product = si.ProductName,
-                                  VatCode = si.VatCode,
-                                  TaxId = si.TaxId,
-                                  License = si.Licence,
-                                  Owner = si.Owner,
-                                  Tenant = si.Tenant,
-                                  SystemInstallation = si.SystemInstallation,
-                                  Hostname = si.Hostname,
+            return new UserActivityLog
+                       {
+                           Product = si.ProductName,
+                           VatCode = si.VatCode,
+                           TaxId = si.TaxId,
+                           License = si.Licence,
+                           Owner = si.Owner,
+                           Tenant = si.Tenant,
+                           SystemInstallation = si.SystemInstallation,
+                           Hostname = si.Hostname,
 
-                                  CompanyCode = si.TsIdCompanyCode,
-                                  EnvironmentCode = si.TsIdEnvironmentCode,
-                                  InstallationCode = si.TsIdInstallationCode
-                              };
-
-            return agyoLog;
+                           CompanyCode = si.TsIdCompanyCode,
+                           EnvironmentCode = si.TsIdEnvironmentCode,
+                           InstallationCode = si.TsIdInstallationCode
+                       };
         }
 
         internal List<UserActivityLogRow> CreateLogRows(List<Log> logs)
@@ -51,19 +49,18 @@ namespace SolraDex.AgyoLogSender
 
         private UserActivityLogRow MapLog(Log log)
         {
-            var agyoLogRow = new UserActivityLogRow
-                                 {
-                                     Action = ConvertAction(log.Action),
-                                     Application = log.Application,
-                                     Client = log.Client,
-                                     Function = log.FunctionProgram,
-                                     LocalUser = log.LocalUser,
-                                     Message = log.Message,
-                                     Operation = ConvertOperation(log.Operation),
-                                     SolraDexID = log.SolraDexId,
-                                     TimeStamp = log.TimeStamp
-                                 };
-            return agyoLogRow;
+            return new UserActivityLogRow
+                       {
+                           Action = ConvertAction(log.Action),
+                           Application = log.Application,
+                           Client = log.Client,
+                           Function = log.FunctionProgram,
+                           LocalUser = log.LocalUser,
+                           Message = log.Message,
+                           Operation = ConvertOperation(log.Operation),
+                           SolraDexID = log.SolraDexId,
+                           TimeStamp = log.TimeStamp
+                       };
         }
 
         /// <summary>

@@ -56,8 +56,7 @@ namespace SolraDex.AgyoLogSender
                 var senderParams = SenderParams.CreateParams(paramString);
                 LogWriter.Instance.Write(DebugLogMode.Debug, "Parameters created successfully.");
 
-                var s = new LogSender(senderParams);
-                s.Send();
+                new LogSender(senderParams).Send();
             }
             catch (System.Exception ex)
             {

@@ -190,7 +190,7 @@ namespace SolraDex.AgyoLogSender
                 return new List<long>();
             }
 
-            var minRowIdFound = rows.Min(r => r);
+            var minRowIdFound = rows.Min();
 
             var genMissingRows = new List<long>();
 
@@ -212,8 +212,8 @@ namespace SolraDex.AgyoLogSender
         /// <returns>A new list of missing numbers.</returns>
         private static IEnumerable<long> GetMissingNumbers(IEnumerable<long> numbers)
         {
-            var min = numbers.Min(r => r);
-            var max = numbers.Max(r => r);
+            var min = numbers.Min();
+            var max = numbers.Max();
             // Range yields min to max - 1, leaving out max. Max is always present in the rows, so
             // no gap is lost.
             return Range(min, max - min).Except(numbers);

@@ -10,27 +10,25 @@ namespace SolraDex.AgyoLogSender
         {
             // The values cannot contain '|' themselves, because there is no escaping.
             var pars = connPars.Split('|');
-            var sp = new SenderParams
-                         {
-                             ConnData = new Connections.ConnectionData(pars[0], pars[1], pars[2], pars[3]),
-                             DbParameters = new DbParams(pars[4], pars[5]),
-                             Sender = new SenderInfo
-                                          {
-                                              ProductName = pars[6],
-                                              VatCode = pars[7],
-                                              TaxId = pars[8],
-                                              Licence = pars[9],
-                                              TsIdInstallationCode = pars[10],
-                                              TsIdEnvironmentCode = pars[11],
-                                              TsIdCompanyCode = pars[12],
-                                              Owner = pars[13],
-                                              Tenant = pars[14],
-                                              SystemInstallation = pars[15],
-                                              Hostname = pars[16],
-                                          }
-                         };
-
-            return sp;
+            return new SenderParams
+                       {
+                           ConnData = new Connections.ConnectionData(pars[0], pars[1], pars[2], pars[3]),
+                           DbParameters = new DbParams(pars[4], pars[5]),
+                           Sender = new SenderInfo
+                                        {
+                                            ProductName = pars[6],
+                                            VatCode = pars[7],
+                                            TaxId = pars[8],
+                                            Licence = pars[9],
+                                            TsIdInstallationCode = pars[10],
+                                            TsIdEnvironmentCode = pars[11],
+                                            TsIdCompanyCode = pars[12],
+                                            Owner = pars[13],
+                                            Tenant = pars[14],
+                                            SystemInstallation = pars[15],
+                                            Hostname = pars[16],
+                                        }
+                       };
         }
 
         public SenderInfo Sender { get; set; }

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text;
 using System.Data.SqlClient;
-using SolraDex.AgyoPrivacy.Fwk;
 using SolraDex.AgyoPrivacy.DebugLog;
 using SolraDex.AgyoLogSender.DAL;
 
@@ -45,7 +44,7 @@ namespace SolraDex.AgyoLogSender.Connections
         /// </summary>
         private static string GetSPConnectionString(ConnectionData connData)
         {
-            Singleton<LogWriter>.Instance.Write(DebugLogMode.Technical,  "user id=" + connData.User);
+            LogWriter.Instance.Write(DebugLogMode.Technical,  "user id=" + connData.User);
             StringBuilder sb = new StringBuilder("user id=");
             sb.Append(connData.User);
 
@@ -58,13 +57,13 @@ namespace SolraDex.AgyoLogSender.Connections
 
             sb.Append(";");
 
-            Singleton<LogWriter>.Instance.Write(DebugLogMode.Technical, "server=" + connData.DbServer);
+            LogWriter.Instance.Write(DebugLogMode.Technical, "server=" + connData.DbServer);
             sb.Append("server=");
             sb.Append(connData.DbServer);            
             
             sb.Append(";");
 
-            Singleton<LogWriter>.Instance.Write(DebugLogMode.Technical, "database=" + connData.DataBase);
+            LogWriter.Instance.Write(DebugLogMode.Technical, "database=" + connData.DataBase);
             sb.Append(" database=");
             sb.Append(connData.DataBase);
 

@@ -31,8 +31,7 @@ namespace SolraDex.AgyoLogSender.DAL
                 int i = 0;
                 foreach (var par in pars)
                 {                   
-                    SqlParameter arg = CreateGenericParam(i, par);
-                    cmd.Parameters.Add(arg);
+                    cmd.Parameters.Add(CreateGenericParam(i, par));
                     ++i;
                 }
             }
@@ -64,8 +63,7 @@ namespace SolraDex.AgyoLogSender.DAL
                 int i = 0;
                 foreach (var par in pars)
                 {
-                    SqlParameter arg = CreateGenericParam(i, par);
-                    cmd.Parameters.Add(arg);
+                    cmd.Parameters.Add(CreateGenericParam(i, par));
                     ++i;
                 }
             }
@@ -136,8 +134,7 @@ namespace SolraDex.AgyoLogSender.DAL
                 int i = 0;
                 foreach (var par in pars)
                 {
-                    SqlParameter arg = CreateGenericParam(i, par);
-                    cmd.Parameters.Add(arg);
+                    cmd.Parameters.Add(CreateGenericParam(i, par));
                     ++i;
                 }
             }
@@ -147,10 +144,6 @@ namespace SolraDex.AgyoLogSender.DAL
             try
             {
                 result = cmd.ExecuteScalar();
-            }
-            catch (Exception)
-            {
-                throw;
             }
             finally
             {
@@ -217,9 +210,7 @@ namespace SolraDex.AgyoLogSender.DAL
             DataTable dt = ReadDataTable(select, pars, connection, transaction);
             foreach (DataRow dr in dt.Rows)
             {
-                TRow entity = CreateEntityFromDRow<TRow>(dtoMD, dr);                    
-
-                entities.Add(entity);
+                entities.Add(CreateEntityFromDRow<TRow>(dtoMD, dr));
             }            
 
             return entities;            
@@ -289,7 +280,7 @@ namespace SolraDex.AgyoLogSender.DAL
             // Columns are qualified with the table name, e.g. "T.A, T.B", so they stay unambiguous
             // when a join adds columns with the same names.
             string[] selectFields = (from f in dtoMD.Fields
-                             select dtoMD.TableName + "." + f.DbFieldName).ToArray<string>();
+                             select dtoMD.TableName + "." + f.DbFieldName).ToArray();
 
             return string.Join(", ", selectFields);
         }
@@ -300,8 +291,7 @@ namespace SolraDex.AgyoLogSender.DAL
             // NULL.
             object value = par == null ? DBNull.Value : par;
             // Names follow array position: the third value becomes @P2.
-            SqlParameter arg = new SqlParameter("@P" + index, value);
-            return arg;
+            return new SqlParameter("@P" + index, value);
         }        
 
         public static T CreateEntityFromDRow<T>(EntityMetaData dtoMD, DataRow dr) where T : IEntity, new()

@@ -54,8 +54,7 @@ namespace SolraDex.AgyoLogSender.DAL
                                       ? item.Name
                                       : field.DbFieldName;
 
-                var fMetaData = new FieldMetaData(item.Name, dbFieldName);
-                Fields.Add(fMetaData);
+                Fields.Add(new FieldMetaData(item.Name, dbFieldName));
             }
         }
 

@@ -26,8 +26,7 @@ namespace SolraDex.AgyoLogSender.DAL
         public FieldMetaData Clone()
         {
             // A shallow copy of the two names. Any extra flags of a subclass are not copied.
-            var nMetaData = new FieldMetaData(Name, DbFieldName);
-            return nMetaData;
+            return new FieldMetaData(Name, DbFieldName);
         }
 
         #endregion

@@ -93,12 +93,12 @@ namespace SolraDex.AgyoLogSender.DAL
         public override bool Equals(object obj)
         {
             Log sObj = obj as Log;
-            return sObj != null && (RowId) == sObj.RowId;
+            return sObj != null && RowId == sObj.RowId;
         }
 
         public override int GetHashCode()
         {
-            return (RowId).GetHashCode();
+            return RowId.GetHashCode();
         }
 
         /// <summary>
