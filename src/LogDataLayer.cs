@@ -106,7 +106,7 @@ namespace SolraDex.AgyoLogSender
         private long GetLastSentId(SqlConnection connection)
         {
             // The scalar is read as decimal and then cast to long. An empty semaphore table or a
-            // NULL value would fail here.
+            // NULL value reads as 0.
             return
                 (long)
                 EDAL.ExecuteScalar<decimal>(
@@ -206,7 +206,7 @@ namespace SolraDex.AgyoLogSender
         }
 
         /// <summary>
-        ///     Return a new sequence of numbers between given start and count.
+        ///     Return the numbers missing between the lowest and the highest of the given numbers.
         /// </summary>
         /// <param name="numbers">Sequence of numbers.</param>
         /// <returns>A new list of missing numbers.</returns>
